@@ -28,9 +28,9 @@ namespace PatchBackupAssemblies
                 args[0] = argument;
                 arguments = new Arguments(args);
                 string source = arguments.SourcePath;
-                // The folder name is month, day, four-digit year, then 12-hour hour, minutes and
-                // seconds. Because "hh" has no AM/PM marker, runs twelve hours apart share a name.
-                string patchbackuprevisionNumber = "patchbackup" + "_" + DateTime.Now.ToString("MMddyyyyhhmmss");
+                // The folder name is month, day, four-digit year, then 24-hour hour, minutes and
+                // seconds.
+                string patchbackuprevisionNumber = "patchbackup" + "_" + DateTime.Now.ToString("MMddyyyyHHmmss");
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(File.ReadAllText(source));
                 string versionnumber = xmlDoc.SelectSingleNode("/Patch/Version").InnerText;
