@@ -101,6 +101,8 @@ namespace PatchBackupAssemblies
             }
             catch (Exception ex)
             {
+                System.Console.WriteLine(ex.ToString());
+                Environment.ExitCode = 1;
             }
         }
     }

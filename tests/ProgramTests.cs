@@ -67,13 +67,23 @@ namespace PatchBackupAssemblies.Tests
         }
 
         [Fact]
-        public void LeavesFilesAloneWithoutPathOrWithUnregisteredVersion()
+        public void ReportsFailureAndLeavesFilesAloneWithoutPathOrWithUnregisteredVersion()
         {
             Write("20.2/2.0/A.dll", "old A");
             Write("Patch/2.0/A.dll", "new A");
 
-            RunMain();
-            Run("<Patch><Version>20.2</Version><NET20><Assembly>A</Assembly></NET20></Patch>");
+            try
+            {
+                RunMain();
+                Assert.Equal(1, Environment.ExitCode);
+                Environment.ExitCode = 0;
+                Run("<Patch><Version>20.2</Version><NET20><Assembly>A</Assembly></NET20></Patch>");
+                Assert.Equal(1, Environment.ExitCode);
+            }
+            finally
+            {
+                Environment.ExitCode = 0;
+            }
 
             Assert.Equal("old A", Read("20.2/2.0/A.dll"));
             Assert.Equal("new A", Read("Patch/2.0/A.dll"));
