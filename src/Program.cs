@@ -19,12 +19,16 @@ namespace PatchBackupAssemblies
                 string argument = "";
                 if (args.Length >= 1)
                     foreach (string arg in args)
+                    {
+                        if (argument != "" && arg.StartsWith("/"))
+                            break;
                         argument = argument + arg + " ";
+                    }
                 if (argument != "")
                     argument = argument.TrimEnd();
-                // All arguments are joined with spaces into the first element, so a /path value
-                // containing spaces becomes one argument. The later elements are still parsed on
-                // their own.
+                // The arguments up to the next one that starts with "/" are joined with spaces into
+                // the first element, so a /path value containing spaces becomes one argument. The
+                // later elements are still parsed on their own.
                 args[0] = argument;
                 arguments = new Arguments(args);
                 string source = arguments.SourcePath;
