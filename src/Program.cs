@@ -43,6 +43,7 @@ namespace PatchBackupAssemblies
                 // The key's default (unnamed) value holds the install root. Every path below is
                 // built under its precompiledassemblies folder.
                 string InstallPath = Path.Combine(syncfusionkey.GetValue("").ToString(), @"precompiledassemblies");
+                syncfusionkey.Close();
                 XmlNodeList net20Nodes = xmlDoc.SelectNodes("/Patch/NET20/Assembly");
                 XmlNodeList net35Nodes = xmlDoc.SelectNodes("/Patch/NET35/Assembly");
                 XmlNodeList net40Nodes = xmlDoc.SelectNodes("/Patch/NET40/Assembly");
