@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml;
 
@@ -106,7 +105,7 @@ namespace PatchBackupAssemblies
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine(ex.ToString());
+                Console.WriteLine(ex.ToString());
                 Environment.ExitCode = 1;
             }
         }
@@ -138,7 +137,7 @@ namespace PatchBackupAssemblies
             {
                 foreach (string arg in args)
                 {
-                    System.Text.RegularExpressions.Match item = expression.Match(arg);
+                    Match item = expression.Match(arg);
                     if (item.Success)
                     {
                         // StringDictionary stores keys in lower case, so names match
@@ -150,7 +149,7 @@ namespace PatchBackupAssemblies
             }
             catch (Exception e)
             {
-                System.Console.WriteLine(e.ToString());
+                Console.WriteLine(e.ToString());
             }
         }
 
