@@ -33,7 +33,7 @@ namespace PatchBackupAssemblies
                 string source = arguments.SourcePath;
                 // The folder name is month, day, four-digit year, then 24-hour hour, minutes and
                 // seconds.
-                string patchbackuprevisionNumber = "patchbackup" + "_" + DateTime.Now.ToString("MMddyyyyHHmmss");
+                string patchbackuprevisionNumber = "patchbackup_" + DateTime.Now.ToString("MMddyyyyHHmmss");
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(File.ReadAllText(source));
                 string versionnumber = xmlDoc.SelectSingleNode("/Patch/Version").InnerText;
