@@ -164,15 +164,7 @@ namespace PatchBackupAssemblies
         public string ArgumentValue(string argumentName)
         {
             // The StringDictionary indexer returns null for a name that was never added.
-            string argumentValue= argumentDic[argumentName];
-            if (argumentValue == null)
-            {
-                return null;
-            }
-            else
-            {
-                return argumentValue;
-            }
+            return argumentDic[argumentName];
         }
     }
 }
